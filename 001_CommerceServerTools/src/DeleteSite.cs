@@ -73,15 +73,16 @@ namespace CommerceServerTools
 
                 inStr = Console.ReadLine();
 
-                while (inStr != "")
+                // The end of input (null) quits as an empty line does.
+                while (inStr != "" && inStr != null)
                 {
                     try
                     {
 
                         // A non-numeric entry throws FormatException and the list is shown again.
-                        // A number outside the list throws ArgumentOutOfRangeException from the
-                        // ArrayList; that is caught below without clearing inStr or reading input
-                        // again, so the loop repeats the same entry.
+                        // An entry too large for an Int16 throws OverflowException, and a number
+                        // outside the list throws ArgumentOutOfRangeException from the ArrayList;
+                        // both are caught below, print their message once and end the loop.
                         int i = Convert.ToInt16(inStr);
                         // Clearing inStr ends the loop after one deletion attempt, whether or not
                         // it succeeds.
@@ -112,6 +113,7 @@ namespace CommerceServerTools
                     catch (Exception e)
                     {
                         Console.WriteLine(e.Message);
+                        inStr = "";
                     }
                 }
             }
