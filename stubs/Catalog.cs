@@ -74,9 +74,8 @@ namespace CommerceServer.Core.Catalog
 
     public class ImportProgress
     {
-        readonly object sync = new object();
-        CatalogOperationsStatus runningStatus = CatalogOperationsStatus.InProgress;
-        List<CatalogError> runningErrors = new List<CatalogError>();
+        // The import's errors once it has ended; null while it runs.
+        volatile List<CatalogError> finished;
 
         internal ImportProgress(Action<List<CatalogError>> import)
         {
@@ -86,11 +85,7 @@ namespace CommerceServer.Core.Catalog
             {
                 List<CatalogError> errors = new List<CatalogError>();
                 import(errors);
-                lock (sync)
-                {
-                    runningErrors = errors;
-                    runningStatus = errors.Count == 0 ? CatalogOperationsStatus.Completed : CatalogOperationsStatus.Failed;
-                }
+                finished = errors;
             }).Start();
         }
 
@@ -100,10 +95,11 @@ namespace CommerceServer.Core.Catalog
 
         public void Refresh()
         {
-            lock (sync)
+            List<CatalogError> errors = finished;
+            if (errors != null)
             {
-                Status = runningStatus;
-                Errors = new List<CatalogError>(runningErrors);
+                Errors = errors;
+                Status = errors.Count == 0 ? CatalogOperationsStatus.Completed : CatalogOperationsStatus.Failed;
             }
         }
     }
