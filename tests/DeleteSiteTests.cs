@@ -9,14 +9,16 @@ namespace Tests
         public void NamedSiteIsDeletedWithItsGlobalResources()
         {
             Sandbox sandbox = new Sandbox();
+            sandbox.Write("store.xml", Sandbox.StoreText.Replace("</store>", "<resource name=\"Profiles-Alphabet\" /><site name=\"Alphabet\" /></store>"));
 
             string output = sandbox.Run("DeleteSite.exe", "Alpha");
 
             Assert.Contains("Internet services successfully restarted on web1", output);
             Assert.Contains("Deleted the site.", output);
-            Assert.DoesNotContain("Alpha", sandbox.Store);
+            Assert.DoesNotContain("Alpha", sandbox.Store.Replace("Alphabet", ""));
             Assert.Contains("<site name=\"Beta\">", sandbox.Store);
             Assert.Contains("Profiles-Beta", sandbox.Store);
+            Assert.Contains("Profiles-Alphabet", sandbox.Store);
         }
 
         [Fact]

@@ -294,13 +294,16 @@ namespace CommerceServerTools
                     // execute the SQL statement 
                     cmdSQL.ExecuteReader();
 
-                    // This Close runs only when the DROP succeeds.
-                    connSQL.Close();
                     Console.WriteLine("\nDeleted the database " + dbName + ".");
                 }
                 catch (Exception er)
                 {
                     Console.WriteLine(er.Message);
+                }
+                finally
+                {
+                    // The master connection is closed whether or not the DROP succeeds.
+                    connSQL.Close();
                 }
 
             }
@@ -463,12 +466,24 @@ namespace CommerceServerTools
                 g.Initialize("");
                 ADODB.Fields f = g.Fields;
 
+                // The other sites whose names contain this site's name; a resource that holds one
+                // of those names belongs to that site.
+                ArrayList longerSites = new ArrayList();
+                foreach (ADODB.Field site in g.Sites().Fields)
+                {
+                    if (site.Value.ToString() != sitename && site.Value.ToString().IndexOf(sitename) > -1)
+                        longerSites.Add(site.Value.ToString());
+                }
+
                 foreach (ADODB.Field field in f)
                 {
+                    bool otherSite = false;
+                    foreach (string longerSite in longerSites)
+                        otherSite = otherSite || field.Name.IndexOf(longerSite) > -1;
 
                     // Any global resource whose name contains the site name as a substring is
-                    // deleted, so other sites whose names contain this one are matched as well.
-                    if (field.Name.IndexOf(sitename) > -1)
+                    // deleted, unless it holds the name of another site that contains this one.
+                    if (field.Name.IndexOf(sitename) > -1 && !otherSite)
                     {
                         string input = field.Name;
                         try
@@ -602,6 +617,10 @@ namespace CommerceServerTools
             {
                 if (readerSql != null)
                     readerSql.Close();
+                if (connSQL != null)
+                    connSQL.Close();
+                if (connSQLkill != null)
+                    connSQLkill.Close();
             }
             // This message is printed even when the query or some kills failed.
             Console.WriteLine("killed all active connection to Data Source=" + datasource + " Initial Catalog=" + DbName);
