@@ -90,12 +90,12 @@ namespace CommerceServerTools
 
                         Console.WriteLine();
                         Console.WriteLine("Deleting " + DeleteSite.CSSites[i] + "...");
-                        DeleteSite SiteName;
+                        DeleteSite deleteSite;
 
                         try
                         {
-                            SiteName = new DeleteSite(DeleteSite.CSSites[i].ToString());
-                            SiteName.RemoveCSSite();
+                            deleteSite = new DeleteSite(DeleteSite.CSSites[i].ToString());
+                            deleteSite.RemoveCSSite();
                         }
                         catch (Exception er)
                         {
@@ -128,8 +128,8 @@ namespace CommerceServerTools
 
                     try
                     {
-                        DeleteSite SiteName = new DeleteSite(inStr);
-                        SiteName.RemoveCSSite();
+                        DeleteSite deleteSite = new DeleteSite(inStr);
+                        deleteSite.RemoveCSSite();
                     }
                     catch (Exception e)
                     {
@@ -183,8 +183,8 @@ namespace CommerceServerTools
                         {
                             string connstr = f.Value.ToString();
                             string dbName;
-                            string dbSerever;
-                            GetDatabase(connstr, out dbName, out dbSerever);
+                            string dbServer;
+                            GetDatabase(connstr, out dbName, out dbServer);
 
                             // Connection strings with no database name are skipped, so no DROP is
                             // attempted for them.
@@ -192,7 +192,7 @@ namespace CommerceServerTools
                             {
                                 //build oledb connection string
 
-                                connstr = "Provider=SQLOLEDB.1;Integrated Security=SSPI;Persist Security Info=True;Initial Catalog=" + dbName + ";Data Source=" + dbSerever + ";";
+                                connstr = "Provider=SQLOLEDB.1;Integrated Security=SSPI;Persist Security Info=True;Initial Catalog=" + dbName + ";Data Source=" + dbServer + ";";
 
                                 // BinarySearch needs a sorted list, which is why the list is
                                 // sorted after each Add; this keeps one entry per database and
@@ -280,7 +280,7 @@ namespace CommerceServerTools
                 connSQL.Open();
 
                 //kill any active connections for database to be deleted.
-                KilActivelDBConnections(dbServer, dbName);
+                KillActiveDBConnections(dbServer, dbName);
 
                 //drop database.
                 try
@@ -350,7 +350,7 @@ namespace CommerceServerTools
             bool root = false;
             // The metabase path of the IIS instance's root, for example "IIS:\\web1\W3SVC\1\Root"
             // for server web1 and instance 1.
-            string sPathtmp = "IIS:\\\\" + Server + "\\W3SVC\\" + IISInstance + "\\Root";
+            string rootPath = "IIS:\\\\" + Server + "\\W3SVC\\" + IISInstance + "\\Root";
 
             //Add the IIS virutal object to be deleted
             object[] oVirDir = new object[] { "IISWebVirtualDir", sPath };
@@ -372,7 +372,7 @@ namespace CommerceServerTools
             // may be less likely to be held open when the folder is deleted.
             IISReset(Server);
 
-            DirectoryEntry newEntry = new System.DirectoryServices.DirectoryEntry(sPathtmp);
+            DirectoryEntry newEntry = new System.DirectoryServices.DirectoryEntry(rootPath);
 
             //directory of the virtual directory's files and subfolders
             DirectoryInfo di = new DirectoryInfo(newEntry.Properties["Path"].Value.ToString() + sPath);
@@ -524,16 +524,16 @@ namespace CommerceServerTools
             ProcessInfo.Arguments = commandLine;
             ProcessInfo.RedirectStandardOutput = true;
             ProcessInfo.UseShellExecute = false;
-            Process x = Process.Start(ProcessInfo);
+            Process process = Process.Start(ProcessInfo);
             // Standard output is read fully before WaitForExit; waiting first could block once the
             // redirected pipe buffer fills.
-            Console.Write(x.StandardOutput.ReadToEnd());
-            x.WaitForExit();
+            Console.Write(process.StandardOutput.ReadToEnd());
+            process.WaitForExit();
         }
 
 
 
-        private void KilActivelDBConnections(string datasource, string DbName)
+        private void KillActiveDBConnections(string datasource, string DbName)
         {
             // create the connection object 
             SqlConnection connSQL = null;
