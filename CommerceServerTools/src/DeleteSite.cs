@@ -120,7 +120,7 @@ namespace CommerceServerTools
             else //parameter as site name entered
             {
 
-                inStr = args[0].ToString();
+                inStr = args[0];
 
 
                 if (inStr != null)
@@ -165,12 +165,9 @@ namespace CommerceServerTools
         {
 
             ArrayList ConStrings = new ArrayList();
-            string connstrname = null;
-            string name = null;
 
             foreach (ADODB.Field field in SiteCfg.Fields)
             {
-                name = field.Name;
                 ADODB.Recordset recordset = field.Value as ADODB.Recordset;
                 if (recordset != null)
                 {
@@ -179,7 +176,7 @@ namespace CommerceServerTools
                         // Only fields whose names start with connstr_db or
                         // s_BizDataStoreConnectionString are collected, because those hold
                         // database connection strings.
-                        if (f.Name.ToString().IndexOf("connstr_db", 0) == 0 || f.Name.ToString().IndexOf("s_BizDataStoreConnectionString") == 0)
+                        if (f.Name.IndexOf("connstr_db", 0) == 0 || f.Name.IndexOf("s_BizDataStoreConnectionString") == 0)
                         {
                             string connstr = f.Value.ToString();
                             string dbName;
@@ -203,7 +200,6 @@ namespace CommerceServerTools
                                     ConStrings.Add(connstr);
 
                                     ConStrings.Sort();
-                                    connstrname = name;
                                 }
                             }
                         }
@@ -459,7 +455,7 @@ namespace CommerceServerTools
                 Console.WriteLine("\nDeleting the site's global resources...\n");
 
                 IGlobalConfig2 g = new GlobalConfig2();
-                ADODB.Recordset rs = g.GetGlobalResources();
+                g.GetGlobalResources();
 
                 // Initialize is called before Fields is read; the GetGlobalResources result above
                 // is not used.
@@ -485,13 +481,12 @@ namespace CommerceServerTools
                     // deleted, unless it holds the name of another site that contains this one.
                     if (field.Name.IndexOf(sitename) > -1 && !otherSite)
                     {
-                        string input = field.Name;
                         try
                         {
-                            oGlbCfg.DeleteServiceConfig(input);
-                            Console.WriteLine("Deleted the global resource " + input);
+                            oGlbCfg.DeleteServiceConfig(field.Name);
+                            Console.WriteLine("Deleted the global resource " + field.Name);
                         }
-                        catch (Exception er) { Console.ForegroundColor = ConsoleColor.Red; Console.WriteLine("Problem deleting global resource " + input + " the issue was " + er.Message); Console.ForegroundColor = ConsoleColor.White; }
+                        catch (Exception er) { Console.ForegroundColor = ConsoleColor.Red; Console.WriteLine("Problem deleting global resource " + field.Name + " the issue was " + er.Message); Console.ForegroundColor = ConsoleColor.White; }
                     }
                 }
 
